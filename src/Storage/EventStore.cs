@@ -19,7 +19,7 @@ internal sealed class EventStore : IDisposable
     {
         path ??= Paths.EventsDb;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, DefaultTimeout = 30 }.ToString());
+        _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path }.ToString());
         _db.Open();
         // WAL and a busy timeout: the sampler and the sync loop write at the same time.
         Exec("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=5000;");
