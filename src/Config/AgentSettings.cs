@@ -174,7 +174,7 @@ internal static class BowlConfig
                 values[line[..eq].Trim()] = v;
             }
         }
-        catch { }
+        catch (Exception ex) { Log.Warn("bowl config unreadable, using the default: " + ex.Message); }
         return values;
     }
 }
