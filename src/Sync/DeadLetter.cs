@@ -25,7 +25,7 @@ internal static class DeadLetter
         Directory.CreateDirectory(Paths.DeadLetterDir);
 
         var now = DateTimeOffset.UtcNow;
-        // This is 15 timestamp characters plus the first 9 hex digits of the GUID, e.g.
+        // This is 15 timestamp characters, a dash and the first 8 hex digits of the GUID, e.g.
         // "20240101T120000-" followed by 8 hex digits. The names sort by time, and the random part
         // keeps two records in the same second from colliding.
         var name = $"{now:yyyyMMdd'T'HHmmss}-{Guid.NewGuid():N}"[..24] + ".json";
